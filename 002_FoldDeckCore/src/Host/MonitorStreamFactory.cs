@@ -1,0 +1,33 @@
+using FoldDeck.Core.Capture;
+
+namespace FoldDeck.Core.Host;
+
+/// <summary>One encoded frame.</summary>
+public readonly record struct EncodedFrame(bool Keyframe, bool Config, long PtsMicros, ReadOnlyMemory<byte> Data);
+
+/// <summary>Creates streams for a monitor.</summary>
+public interface IMonitorStreamFactory
+{
+    /// <summary>
+    /// sendControl returns false when the control message could not be sent.
+    /// </summary>
+    ValueTask<IMonitorStream> CreateAsync(
+        HostMonitor monitor,
+        StreamSettings settings,
+        CaptureProviderOptions captureOptions,
+        Func<byte[], int, bool> sendControl,
+        IHostLog log,
+        CancellationToken cancellationToken);
+}
+
+/// <summary>One in-flight monitor stream.</summary>
+public interface IMonitorStream : IAsyncDisposable
+{
+    Task RunAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Takes both the streamed monitor's rectangle and the virtual desktop so a touch can be placed
+    /// via DesktopGeometry.
+    /// </summary>
+    void OnInputState(bool down, int monitorX, int monitorY, int monitorWidth, int monitorHeight, int virtualX, int virtualY, int virtualWidth, int virtualHeight);
+}
