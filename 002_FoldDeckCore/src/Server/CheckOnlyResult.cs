@@ -1,4 +1,3 @@
-using FoldDeck.Core.Services;
 
 namespace FoldDeck.Core.Server;
 
