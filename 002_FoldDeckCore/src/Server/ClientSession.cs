@@ -396,7 +396,7 @@ public sealed partial class ClientSession : IAsyncDisposable
                         // Throttle keys combine the method with the remote IP, so failed code
                         // guesses and failed token reconnects from the same address are counted
                         // separately.
-                        var retryAfter = _throttle.RetryAfter(LimiterKey(_throttleKey, usingToken), pairing: !usingToken);
+                        var retryAfter = _throttle.RetryAfter(LimiterKey(_throttleKey, usingToken), codePairing: !usingToken);
                         if (retryAfter > TimeSpan.Zero)
                         {
                             var seconds = (int)Math.Ceiling(retryAfter.TotalSeconds);
@@ -516,7 +516,7 @@ public sealed partial class ClientSession : IAsyncDisposable
                         {
                             // Failures count against the throttle separately for pairing and token
                             // attempts. Every failure closes the connection.
-                            _throttle.ReportFailure(LimiterKey(_throttleKey, usingToken), pairing: !usingToken);
+                            _throttle.ReportFailure(LimiterKey(_throttleKey, usingToken), codePairing: !usingToken);
                             if (!usingToken)
                             {
                                 _pairingCode.ReportAttempt(success: false);

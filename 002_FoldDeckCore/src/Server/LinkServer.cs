@@ -107,7 +107,7 @@ public sealed class LinkServer : IAsyncDisposable
                 continue;
             }
             // Bound the unauthenticated pile-up (memory + log spam) without hurting the phone that's already connected.
-            int handshaking = _sessions.Values.Count(s => s.Phase == SessionPhase.Handshake) + Volatile.Read(ref _pendingTls);
+            int handshaking = _sessions.Values.Count(s => s.Phase == SessionPhase.AwaitingHello) + Volatile.Read(ref _pendingTls);
             if (handshaking >= MaxPendingHandshakes)
             {
                 _log.Warn("server", $"too many unauthenticated connections; dropping {client.Client.RemoteEndPoint}");
@@ -244,7 +244,7 @@ public sealed class LinkServer : IAsyncDisposable
         session.CheckCompleted += (_, r) => CheckOnlyCompleted?.Invoke(r);
         // Lets a session know whether another session is already streaming.
         session.IsStreamingElsewhere = () => _sessions.Values.Any(o => !ReferenceEquals(o, session) && o.Phase == SessionPhase.Streaming);
-        session.Closed += (s, _) => { _sessions.TryRemove(s.ConnectionId, out _); SessionsChanged?.Invoke(); };
+        session.Closed += (s, r) => { _sessions.TryRemove(s.ConnectionId, out _); SessionsChanged?.Invoke(); };
         _log.Info("server", $"connection {session.ConnectionId} from {session.RemoteAddress}{(tls != null ? " (v2 TLS)" : "")}");
         SessionsChanged?.Invoke();
         session.RunAsync();
