@@ -361,8 +361,8 @@ public sealed class VddDisplayController
     /// </summary>
     private static DetachOutcome Outcome(HotplugTiming t) =>
         !t.Reached
-            ? (t.LayoutRestored ? DetachOutcome.LayoutRestored : DetachOutcome.Failed)
-            : DetachOutcome.Detached;
+            ? (t.LayoutRestored ? DetachOutcome.LayoutRestored : DetachOutcome.Unmovable)
+            : DetachOutcome.Clean;
 
     /// <summary>A fold episode opens (tracker + blank): called as the OS is asked for 0.</summary>
     private void StartFoldLocked(bool notify)
@@ -492,7 +492,7 @@ public sealed class VddDisplayController
             {
                 // A throwing attempt counts as failed, so the retry schedule goes on.
                 _log.Warn("vdd", "restore-path retry: " + ex.Message);
-                outcome = DetachOutcome.Failed;
+                outcome = DetachOutcome.Unmovable;
             }
 
             HandleDetachLocked(outcome, scheduledRetry: true);

@@ -197,26 +197,26 @@ public static class VddDriverStoreLookup
             // The publication INF is missing: a location the API resolved still counts as registered.
             if (location is not null)
             {
-                return new DriverStoreEntry(publishedName, PublicationInfFound: false, PublicationInfSha256: null,
-                    StoreRegistered: true, OriginalInfName: null, StoreInfSha256: null, CatalogSha256: null,
-                    UnknownDriverStore: false, StoreInfPath: location);
+                return new DriverStoreEntry(publishedName, InfPresent: false, InfSha256: null,
+                    PackageRegistered: true, OriginalName: null, Provider: null, CatalogSha256: null,
+                    RegistrationUnknown: false, DriverStorePath: location);
             }
             // Only file-not-found, path-not-found and not-found lead on to the registry scan; any
             // other failure, such as -1 from a thrown call, returns unknown at once.
             if (!IsNotFoundError(locationError))
             {
                 // Any other error is not absence: the driver store stays unknown, without a registry scan.
-                return new DriverStoreEntry(publishedName, PublicationInfFound: false, PublicationInfSha256: null,
-                    StoreRegistered: false, OriginalInfName: null, StoreInfSha256: null, CatalogSha256: null,
-                    UnknownDriverStore: true, StoreInfPath: null);
+                return new DriverStoreEntry(publishedName, InfPresent: false, InfSha256: null,
+                    PackageRegistered: false, OriginalName: null, Provider: null, CatalogSha256: null,
+                    RegistrationUnknown: true, DriverStorePath: null);
             }
             // The registry fallback reads HKLM\DRIVERS, so the warm-up probe runs first to make
             // that hive load; its result is only logged.
             WarmUp(api, dirWin, log);
             PackageMatch fallback = FindPackage(db, publishedName, log);
-            return new DriverStoreEntry(publishedName, PublicationInfFound: false, PublicationInfSha256: null,
-                StoreRegistered: fallback.Registered, OriginalInfName: null, StoreInfSha256: null, CatalogSha256: null,
-                UnknownDriverStore: fallback.MaybeOurs && !fallback.Registered, StoreInfPath: null);
+            return new DriverStoreEntry(publishedName, InfPresent: false, InfSha256: null,
+                PackageRegistered: fallback.Registered, OriginalName: null, Provider: null, CatalogSha256: null,
+                RegistrationUnknown: fallback.MaybeOurs && !fallback.Registered, DriverStorePath: null);
         }
 
         (InfOriginalFileInfo? original, int originalError) = Safe(() => api.OriginalFileInformation(infPath));
@@ -340,7 +340,7 @@ public static class VddDriverStoreLookup
         // Unlike the missing-INF paths, this one passes the provider in the
         // StoreInfSha256-adjacent slot by position; the argument order must match the
         // DriverStoreEntry constructor.
-        return new DriverStoreEntry(publishedName, PublicationInfFound: true, storeInfSha256,
+        return new DriverStoreEntry(publishedName, InfPresent: true, storeInfSha256,
             registered, original?.OriginalInfName, provider, catalogSha256, unknown, storeInf);
     }
 
