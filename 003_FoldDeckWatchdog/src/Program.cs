@@ -77,7 +77,7 @@ internal static class Program
         SynchronizationContext.SetSynchronizationContext(context);
 
         var core = new VddWatchdogCore(
-            detachOnce: () => VddPathSwitch.DetachOnce(m => Log("ccd: " + m)),
+            detach: () => VddPathSwitch.DetachOnce(m => Log("ccd: " + m)),
             companionRunning: CompanionRunning,
             sleep: Thread.Sleep,
             log: Log);

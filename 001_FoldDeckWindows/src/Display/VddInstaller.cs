@@ -25,7 +25,7 @@ public static class VddInstaller
     private const string VddPathValue = "VDDPATH";
 
     /// <summary>Hardware id of the driver's root-enumerated device node.</summary>
-    private const string MttHardwareId = @"Root\MttVDD";
+    internal const string MttHardwareId = @"Root\MttVDD";
 
     /// <summary>The Display class GUID; device node removal is scoped to this class.</summary>
     public const string DisplayClassGuid = "4D36E968-E325-11CE-BFC1-08002BE10318";
@@ -77,7 +77,7 @@ public static class VddInstaller
         try
         {
             VddBundle.Verify(vdd);
-            output.WriteLine($"vdd-install: bundle {VddBundle.PackageVersion} (driver {VddBundle.DriverPackageVersion}) verified (SHA-256)");
+            output.WriteLine($"vdd-install: bundle {VddBundle.ReleaseTag} (driver {VddBundle.DriverVer}) verified (SHA-256)");
         }
         catch (InvalidDataException ex)
         {

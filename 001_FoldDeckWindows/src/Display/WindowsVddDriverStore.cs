@@ -244,7 +244,7 @@ public sealed class WindowsVddDriverStore : IVddDriverStore
     /// <summary>The live system's Windows directory.</summary>
     internal static string WindowsDir => Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
-    public DriverStoreEntry? Lookup(string publishedName) => VddDriverStoreLookup.Lookup(publishedName, WindowsDir, SetupApiInf.Instance, RegistryDriverDatabase.Instance, SystemDriverStoreFiles.Instance, output);
+    public DriverStoreEntry Lookup(string publishedName) => VddDriverStoreLookup.Lookup(publishedName, WindowsDir, SetupApiInf.Instance, RegistryDriverDatabase.Instance, SystemDriverStoreFiles.Instance, output);
 
     public IReadOnlyList<(string, string)> StagedVddInfs() => VddInstall.StagedVddInfs();
 
