@@ -203,8 +203,8 @@ public sealed class MediaFoundationEncoder : IDisposable
             log.Info("encode", $"HEVC hardware encoder: {hevcName}");
         }
 
-        bool h264 = FindEncoderByClass(VideoCodec.H264, hardware: true, out string h264Name, out IMFActivate? h264Activate) ||
-                    FindEncoderByClass(VideoCodec.H264, hardware: false, out h264Name, out h264Activate);
+        bool h264 = FindEncoderByClass(VideoCodec.Avc, hardware: true, out string h264Name, out IMFActivate? h264Activate) ||
+                    FindEncoderByClass(VideoCodec.Avc, hardware: false, out h264Name, out h264Activate);
         if (h264)
         {
             h264Activate!.Dispose();
