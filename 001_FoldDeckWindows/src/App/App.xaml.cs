@@ -129,7 +129,7 @@ public partial class FoldDeckApp : System.Windows.Application
 				await Task.Delay(500).ConfigureAwait(false);
 				try
 				{
-					await _displays.ReassertAsync().ConfigureAwait(false);
+					await _displays.ReassertAsync(default).ConfigureAwait(false);
 				}
 				catch (Exception ex)
 				{
@@ -256,7 +256,7 @@ public partial class FoldDeckApp : System.Windows.Application
 		}
 		using var fileSink = WindowsSecureDirFs.OpenLog(Path.Combine(VddInstaller.LogFolder(), "driver-install.log"));
 		// A separate log for --uninstall-driver only, overwritten each time.
-		using var uninstallSink = args[0] == "--uninstall-driver" ? WindowsSecureDirFs.OpenLog(Path.Combine(VddInstaller.LogFolder(), UninstallDriverLogName), overwrite: true) : null;
+		using var uninstallSink = args[0] == "--uninstall-driver" ? WindowsSecureDirFs.OpenLog(Path.Combine(VddInstaller.LogFolder(), UninstallDriverLogName), truncate: true) : null;
 		// Console output is added only when stdout is redirected, so a calling process can capture
 		// it.
 		using var tee = new TeeWriter(fileSink, uninstallSink, Console.IsOutputRedirected ? Console.Out : null!);
@@ -312,10 +312,10 @@ public partial class FoldDeckApp : System.Windows.Application
 		if (_tray == null || _shuttingDown) return;
 		switch (action)
 		{
-			case Core.Vdd.FoldNoticeAction.Show:
-				ShowFoldBalloon(Core.Vdd.FoldNotice.Fold);
+			case Core.Vdd.FoldNoticeAction.ShowStillConnected:
+				ShowFoldBalloon(Core.Vdd.FoldNotice.StillConnected);
 				break;
-			case Core.Vdd.FoldNoticeAction.Quarantine:
+			case Core.Vdd.FoldNoticeAction.ShowStaysBlank:
 				HideFoldBalloon();
 				_quarantine?.Start();
 				// Log the windows left behind when the balloon won't mention them.
@@ -323,7 +323,7 @@ public partial class FoldDeckApp : System.Windows.Application
 				var arrow = _quarantine?.ArrowToPrimary;
 				if (left > 0 && !Core.Vdd.FoldNoticeText.ShowUnmovableWindowHint)
 					_log?.Warn("quarantine", $"{left} window(s) couldn't be moved off the phone's display (arrow: {arrow ?? "none, stacked"}); hint line is off, not shown");
-				ShowFoldBalloon(Core.Vdd.FoldNotice.QuarantineApplied,
+				ShowFoldBalloon(Core.Vdd.FoldNotice.StaysBlank,
 					Core.Vdd.FoldNoticeText.ComposeStaysBlankBody(left, arrow, Core.Vdd.FoldNoticeText.ShowUnmovableWindowHint));
 				break;
 			case Core.Vdd.FoldNoticeAction.Hide:
