@@ -53,6 +53,8 @@ public sealed partial class ClientSession
 
         entry.Stream = stream;
         stream.OnFrame = frame => OnEncodedFrame(entry, frame);
+        // A monitor added while the phone has paused starts paused, like the ones already running.
+        if (_paused) stream.SetPaused(true);
         lock (_streamsGate) _streams[spec.Id] = entry;
         Send(LinkJson.ToFrame(new MonitorReadyMessage(spec.Id, streamId, stream.Codec, spec.WidthPx, spec.HeightPx, fps),
             MessageType.MonitorReady));
