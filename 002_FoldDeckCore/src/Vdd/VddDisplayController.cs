@@ -356,8 +356,8 @@ public sealed class VddDisplayController
     }
 
     /// <summary>
-    /// Reached outranks LayoutRestored, so the fold tracker sees exactly one of Detached,
-    /// LayoutRestored or Failed per attempt.
+    /// Reached outranks LayoutRestored, so the fold tracker sees exactly one of Clean,
+    /// LayoutRestored or Unmovable per attempt.
     /// </summary>
     private static DetachOutcome Outcome(HotplugTiming t) =>
         !t.Reached
