@@ -105,7 +105,7 @@ public sealed class VddQuarantine
 
     private void ClampCursor(IReadOnlyList<QMonitor> monitors)
     {
-        if (GetCursorPos(out POINT p) && VddQuarantinePlanner.ClampCursor(p.x, p.y, monitors) is { } to)
+        if (GetCursorPos(out DisplayConfigApi.POINTL p) && VddQuarantinePlanner.ClampCursor(p.x, p.y, monitors) is { } to)
             SetCursorPos(to.X, to.Y);
     }
 
@@ -235,20 +235,13 @@ public sealed class VddQuarantine
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
-    {
-        public int x;
-        public int y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     private struct WINDOWPLACEMENT
     {
         public int length;
         public int flags;
         public int showCmd;
-        public POINT ptMinPosition;
-        public POINT ptMaxPosition;
+        public DisplayConfigApi.POINTL ptMinPosition;
+        public DisplayConfigApi.POINTL ptMaxPosition;
         public RECT rcNormalPosition;
     }
 
@@ -303,7 +296,7 @@ public sealed class VddQuarantine
     private static extern bool SetWindowPos(IntPtr hwnd, IntPtr insertAfter, int x, int y, int cx, int cy, uint flags);
 
     [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out POINT point);
+    private static extern bool GetCursorPos(out DisplayConfigApi.POINTL point);
 
     [DllImport("user32.dll")]
     private static extern bool SetCursorPos(int x, int y);
