@@ -115,7 +115,9 @@ public sealed class AdbReverseHelper : IAsyncDisposable
                 // MappedDevices without deadlocking.
                 if (changed) Changed?.Invoke();
             }
-            catch (OperationCanceledException) { break; }
+            // Only the loop's own cancellation stops polling; a single adb call past its 8 s cap is
+            // logged like any other failure and retried on the next tick.
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
             catch (Exception ex) { _log.Warn("usb", $"adb check failed: {ex.Message}"); }
             // An adb failure still waits the full interval before the next try, so a broken adb is
             // polled at most every 4 s.
@@ -155,7 +157,13 @@ public sealed class AdbReverseHelper : IAsyncDisposable
         // could block once a pipe buffer fills.
         var stdout = process.StandardOutput.ReadToEndAsync(timeout.Token);
         var stderr = process.StandardError.ReadToEndAsync(timeout.Token);
-        await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false);
+        try { await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException)
+        {
+            // A hung adb is killed, not only let go, so no orphan keeps running.
+            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { /* exited meanwhile */ }
+            throw;
+        }
         return await stdout.ConfigureAwait(false) + await stderr.ConfigureAwait(false);
     }
 

@@ -176,4 +176,22 @@ public class DiscoveryTests
         Assert.Equal(["R5CT", "emulator-5554"], AdbReverseHelper.ParseDevices(
             "* daemon started successfully\r\nList of devices attached\r\nR5CT\tdevice\r\nX1\tunauthorized\r\nX2\toffline\r\n" +
             "emulator-5554\tdevice\r\n\r\n"));
+
+    [Fact]
+    public async Task AdbCallPastItsTimeoutIsRetriedOnTheNextTick()
+    {
+        var dir = Directory.CreateTempSubdirectory("fd-adb").FullName;
+        var adb = Path.Combine(dir, "adb");
+        // The first call hangs past the 8 s cap; later ones list one device and accept the reverse.
+        File.WriteAllText(adb, "#!/bin/sh\n[ -e \"$0.hung\" ] || { touch \"$0.hung\"; exec sleep 30; }\n" +
+            "[ \"$1\" = devices ] && printf 'List of devices attached\\nR5CT\\tdevice\\n'\nexit 0\n");
+        File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await using (var helper = new AdbReverseHelper(adb, 47831, new Support.NullLog()))
+        {
+            helper.Start();
+            for (var i = 0; i < 100 && helper.MappedDevices.Count == 0; i++) await Task.Delay(200);
+            Assert.Equal(["R5CT"], helper.MappedDevices);
+        }
+        Directory.Delete(dir, true);
+    }
 }
