@@ -57,18 +57,29 @@ public sealed class BeaconBroadcaster : IAsyncDisposable
             {
                 // Targets are recomputed on every tick, which is what lets a changed or restored
                 // interface be picked up without a restart.
+                var failed = false;
                 foreach (var (local, broadcast) in BroadcastTargets())
                 {
-                    // One socket per interface, bound to that interface's address, so each
-                    // directed broadcast leaves through its own NIC.
-                    using var socket = new UdpClient(AddressFamily.InterNetwork);
-                    socket.EnableBroadcast = true;
-                    socket.Client.Bind(new IPEndPoint(local, 0));
-                    await socket.SendAsync(payload, new IPEndPoint(broadcast, 47832), token)
-                        .ConfigureAwait(false);
+                    try
+                    {
+                        // One socket per interface, bound to that interface's address, so each
+                        // directed broadcast leaves through its own NIC.
+                        using var socket = new UdpClient(AddressFamily.InterNetwork);
+                        socket.EnableBroadcast = true;
+                        socket.Client.Bind(new IPEndPoint(local, 0));
+                        await socket.SendAsync(payload, new IPEndPoint(broadcast, 47832), token)
+                            .ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (ex is SocketException or IOException)
+                    {
+                        // One failing interface does not keep the beacon off the others; logged
+                        // once per outage.
+                        if (!warned) { _log.Warn("discovery", "beacon send failed: " + ex.Message); warned = true; }
+                        failed = true;
+                    }
                 }
                 // Cleared after a fully successful tick, so the next outage is logged again.
-                warned = false;
+                if (!failed) warned = false;
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex) when (ex is SocketException or IOException)
