@@ -54,12 +54,12 @@ public sealed partial class ClientSession : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     /// <summary>
     /// The control queue is unbounded because control, config and keyframe frames must never be
-    /// dropped. Video is bounded to 6 and drops new writes when full.
+    /// dropped. Video is bounded to 6; a write to the full queue fails and the frame is dropped.
     /// </summary>
     private readonly Channel<byte[]> _controlOut = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
     private readonly Channel<byte[]> _videoOut = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(VideoQueueDepth)
     {
-        SingleReader = true, FullMode = BoundedChannelFullMode.DropWrite,
+        SingleReader = true, FullMode = BoundedChannelFullMode.Wait,
     });
     private readonly SemaphoreSlim _topologyGate = new(1, 1);
     private readonly Dictionary<string, StreamEntry> _streams = new();
@@ -907,8 +907,8 @@ public sealed partial class ClientSession : IAsyncDisposable
         }
 
         // Once a frame is dropped, all later P-frames are dropped too until a keyframe arrives.
-        // Decoding a P-frame after a gap would corrupt the picture. The channel's DropWrite mode
-        // makes TryWrite return false when the queue is full.
+        // Decoding a P-frame after a gap would corrupt the picture. In the channel's Wait mode
+        // TryWrite returns false when the queue is full (DropWrite would return true).
         if (entry.NeedsKeyframe || !_videoOut.Writer.TryWrite(frameData))
         {
             // The resync request and warning are issued only on the first drop, so a full queue

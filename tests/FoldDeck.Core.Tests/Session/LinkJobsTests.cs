@@ -1,4 +1,5 @@
 using FoldDeck.Core.Check;
+using FoldDeck.Core.Host;
 using FoldDeck.Core.Protocol;
 using FoldDeck.Core.Security;
 using FoldDeck.Core.Server;
@@ -110,6 +111,20 @@ public class LinkJobsTests
         var set = await phone.ExpectAsync<BitrateSetMessage>(MessageType.BitrateSet);
         Assert.Equal((ready.StreamId, (int)Math.Round(initial * 0.7), 60), (set.StreamId, set.BitrateKbps, set.Fps));
         Assert.Equal((set.BitrateKbps, 60), Assert.Single(host.Factory.Streams[0].Bitrates));
+    }
+
+    [Fact]
+    public async Task FullVideoQueueRequestsKeyframe()
+    {
+        await using var host = new TestHost();
+        await using var phone = await host.PairedPhoneAsync();
+        await StartStreamAsync(phone);
+        var stream = host.Factory.Streams[0];
+        var requests = stream.KeyframeRequests;
+        // The phone reads no more: once the socket buffers are full, so is the six-frame video queue.
+        for (var i = 0; i < 64 && stream.KeyframeRequests == requests; i++)
+            stream.OnFrame!(new EncodedFrame(false, false, i, new byte[1 << 20]));
+        Assert.True(stream.KeyframeRequests > requests);
     }
 
     [Fact]

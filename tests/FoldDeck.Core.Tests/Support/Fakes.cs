@@ -37,11 +37,13 @@ public sealed class FakeStream(StreamSettings settings) : IMonitorStream
     public Action<EncodedFrame>? OnFrame { get; set; }
     public List<(int Kbps, int Fps)> Bitrates { get; } = new();
     public bool Disposed { get; private set; }
+    public int KeyframeRequests;
 
     public void SetBitrate(int kbps, int fps) { lock (Bitrates) Bitrates.Add((kbps, fps)); }
     public void SetPaused(bool paused) { }
     public void RequestKeyframe()
     {
+        Interlocked.Increment(ref KeyframeRequests);
         OnFrame?.Invoke(new EncodedFrame(false, true, 0, new byte[] { 0, 0, 0, 1, 0x40, 1 }));
         OnFrame?.Invoke(new EncodedFrame(true, false, 1, new byte[] { 0, 0, 0, 1, 0x26, 1 }));
     }
