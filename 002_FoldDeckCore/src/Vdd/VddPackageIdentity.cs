@@ -57,9 +57,11 @@ public static class VddPackageIdentity
             return (PublishedInfVerdict.Unverified, e.PublishedName + ": the driver store still knows it but its INF is missing from %windir%\\INF");
         }
 
-        if (!e.PackageRegistered && e.RegistrationUnknown)
+        if (!e.PackageRegistered)
         {
-            return (PublishedInfVerdict.Unverified, e.PublishedName + ": driver-store location unknown (SetupAPI failed, registry not-found = unknown)");
+            return (PublishedInfVerdict.Unverified, e.PublishedName + (e.RegistrationUnknown
+                ? ": driver-store location unknown (SetupAPI failed, registry not-found = unknown)"
+                : ": in %windir%\\INF, but no driver package registered"));
         }
 
         var mismatches = new List<string>();

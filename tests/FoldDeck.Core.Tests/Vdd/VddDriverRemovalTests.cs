@@ -31,6 +31,7 @@ public class VddDriverRemovalTests
         Assert.Equal(PublishedInfVerdict.Unverified, Verdict(DriverStoreEntry.Missing("oem5.inf") with { RegistrationUnknown = true }));
         Assert.Equal(PublishedInfVerdict.Unverified, Verdict(Ours("oem5.inf") with { InfPresent = false }));
         Assert.Equal(PublishedInfVerdict.Unverified, Verdict(Ours("oem5.inf") with { PackageRegistered = false, RegistrationUnknown = true }));
+        Assert.Equal(PublishedInfVerdict.Unverified, Verdict(Ours("oem5.inf") with { PackageRegistered = false }));
     }
 
     [Fact]
