@@ -62,10 +62,10 @@ public sealed class MdnsAdvertiser : IDisposable
         // A name made only of control characters, dots and spaces would otherwise give an empty
         // label.
         if (safe.Length == 0) safe = "FoldDeck";
-        // Trims one char at a time until the UTF-8 size fits in 63 bytes; a multi-byte character
-        // may be split at a surrogate pair.
+        // Trims one character at a time until the UTF-8 size fits in 63 bytes; a surrogate pair
+        // goes as a whole, so no lone half is left.
         while (System.Text.Encoding.UTF8.GetByteCount(safe) > 63)
-            safe = safe[..^1];
+            safe = safe[..^(safe.Length > 1 && char.IsSurrogatePair(safe[^2], safe[^1]) ? 2 : 1)];
         return safe;
     }
 

@@ -32,7 +32,7 @@ public sealed class PairingCodeProvider
     public string Current { get; private set; }
 
     /// <summary>"123 456", the grouping used for display.</summary>
-    public string FormattedCurrent => Current[..3] + " " + Current[3..];
+    public string FormattedCurrent { get { var code = Current; return code[..3] + " " + code[3..]; } }
 
     /// <summary>Generates a new code, resets the failure count, and broadcasts. Returns the new code.</summary>
     public string Rotate()

@@ -45,7 +45,7 @@ public sealed class AdaptiveBitrateController
 
     /// <summary>Conservative size estimate for the initial level (NETWORK_STRATEGY's RTX/AV1 row).</summary>
     public static int EstimateKbps(int width, int height, int fps, int maxKbps)
-        => (int)Math.Clamp((long)width * height * fps * 0.07 / 1000d, 1_500, maxKbps);
+        => (int)Math.Clamp((long)width * height * fps * 0.07 / 1000d, Math.Min(1_500, maxKbps), maxKbps);
 
     /// <returns>true when the level changed and should be applied.</returns>
     public bool OnReport(QualityReport report)
