@@ -126,64 +126,69 @@ public sealed class DxgiCapturer : IDisposable
     /// </summary>
     public bool TryAcquire(int timeoutMs, out ID3D11Texture2D? frame)
     {
-        frame = null;
-        IDXGIOutputDuplication? dup;
+        // The whole acquire runs under the lock, so Dispose on another thread waits for it (at most
+        // timeoutMs) instead of releasing the duplication, context or device while they are in use.
         lock (_gate)
         {
-            if (_disposed) return false;
-            // The duplication is read under the lock but used outside it. Dispose on another
-            // thread can therefore release it while an acquire is in progress.
-            dup = _duplication;
-        }
-        if (dup is null)
-        {
-            // If rebuilding fails, the sleep of at most 250 ms keeps a caller in a tight loop from
-            // spinning while the output is unavailable.
-            try { StartDuplication(); lock (_gate) dup = _duplication; }
-            catch (SharpGenException) { Thread.Sleep(Math.Min(timeoutMs, 250)); return false; }
-        }
+            frame = null;
+            IDXGIOutputDuplication? dup;
+            lock (_gate)
+            {
+                if (_disposed) return false;
+                // The duplication is read and used under the lock, so Dispose on another thread
+                // cannot release it while an acquire is in progress.
+                dup = _duplication;
+            }
+            if (dup is null)
+            {
+                // If rebuilding fails, the sleep of at most 250 ms keeps a caller in a tight loop from
+                // spinning while the output is unavailable.
+                try { StartDuplication(); lock (_gate) dup = _duplication; }
+                catch (SharpGenException) { Thread.Sleep(Math.Min(timeoutMs, 250)); return false; }
+            }
 
-        Result r = dup!.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out IDXGIResource resource);
-        if (r == Vortice.DXGI.ResultCode.WaitTimeout) return false;
-        // Access loss (for example a mode change or secure desktop) is not thrown. The duplication
-        // is dropped, and the next call rebuilds it through the null check above.
-        if (r == Vortice.DXGI.ResultCode.AccessLost || r == Vortice.DXGI.ResultCode.InvalidCall)
-        {
-            // Disposing under the lock keeps it from racing with Dispose, and setting the field to
-            // null is what triggers the re-creation.
-            lock (_gate) { _duplication?.Dispose(); _duplication = null; }
-            return false;
-        }
-        r.CheckError();
+            Result r = dup!.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out IDXGIResource resource);
+            if (r == Vortice.DXGI.ResultCode.WaitTimeout) return false;
+            // Access loss (for example a mode change or secure desktop) is not thrown. The duplication
+            // is dropped, and the next call rebuilds it through the null check above.
+            if (r == Vortice.DXGI.ResultCode.AccessLost || r == Vortice.DXGI.ResultCode.InvalidCall)
+            {
+                // Disposing under the lock keeps it from racing with Dispose, and setting the field to
+                // null is what triggers the re-creation.
+                lock (_gate) { _duplication?.Dispose(); _duplication = null; }
+                return false;
+            }
+            r.CheckError();
 
-        try
-        {
-            // A frame whose present time and accumulated count are both zero carries only metadata
-            // such as a pointer move, so the caller gets false; the finally block still releases
-            // it.
-            if (info.LastPresentTime == 0 && info.AccumulatedFrames == 0)
-                return false; // no new frame content beyond metadata
-            // Present time is a QueryPerformanceCounter value, on the same clock as Stopwatch. For
-            // example, with a frequency of 10,000,000, a gap of 166,000 ticks is 16.6 ms.
-            LastPresentToAcquireMs = info.LastPresentTime > 0
-                ? (Stopwatch.GetTimestamp() - info.LastPresentTime) * 1000.0 / Stopwatch.Frequency
-                : double.NaN;
-            using var texture = resource.QueryInterface<ID3D11Texture2D>();
-            // The scratch texture is reused while size and format are unchanged. A mode change
-            // that alters them disposes it and allocates a new one, so older references become
-            // invalid.
-            ID3D11Texture2D dst = EnsureFrameTexture(texture.Description);
-            Context.CopyResource(dst, texture);
-            frame = dst;
-            return true;
-        }
-        finally
-        {
-            resource.Dispose();
-            // ReleaseFrame runs even after an early return, because the next AcquireNextFrame
-            // fails while a frame is still held. Its errors are swallowed so they cannot replace
-            // the method's result.
-            try { dup!.ReleaseFrame(); } catch (SharpGenException) { }
+            try
+            {
+                // A frame whose present time and accumulated count are both zero carries only metadata
+                // such as a pointer move, so the caller gets false; the finally block still releases
+                // it.
+                if (info.LastPresentTime == 0 && info.AccumulatedFrames == 0)
+                    return false; // no new frame content beyond metadata
+                // Present time is a QueryPerformanceCounter value, on the same clock as Stopwatch. For
+                // example, with a frequency of 10,000,000, a gap of 166,000 ticks is 16.6 ms.
+                LastPresentToAcquireMs = info.LastPresentTime > 0
+                    ? (Stopwatch.GetTimestamp() - info.LastPresentTime) * 1000.0 / Stopwatch.Frequency
+                    : double.NaN;
+                using var texture = resource.QueryInterface<ID3D11Texture2D>();
+                // The scratch texture is reused while size and format are unchanged. A mode change
+                // that alters them disposes it and allocates a new one, so older references become
+                // invalid.
+                ID3D11Texture2D dst = EnsureFrameTexture(texture.Description);
+                Context.CopyResource(dst, texture);
+                frame = dst;
+                return true;
+            }
+            finally
+            {
+                resource.Dispose();
+                // ReleaseFrame runs even after an early return, because the next AcquireNextFrame
+                // fails while a frame is still held. Its errors are swallowed so they cannot replace
+                // the method's result.
+                try { dup!.ReleaseFrame(); } catch (SharpGenException) { }
+            }
         }
     }
 

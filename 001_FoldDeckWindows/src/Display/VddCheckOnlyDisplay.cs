@@ -52,6 +52,8 @@ public sealed class VddCheckOnlyDisplay : ICheckOnlyDisplay
             // Freezing lets the bitmap be shared by the window and the encoder without thread
             // affinity checks.
             bitmap.Freeze();
+            // A window from an earlier pattern is closed first, so at most one is ever shown.
+            _window?.Close();
             // The window covers the virtual display's desktop bounds exactly, and Stretch.Fill
             // scales the pattern to them if the spec size differs.
             _window = new Window
