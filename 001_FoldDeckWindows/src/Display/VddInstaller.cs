@@ -107,7 +107,7 @@ public static class VddInstaller
         bool hadSettings = File.Exists(Path.Combine(folder, "vdd_settings.xml"));
 
         // Write the settings before the device node exists.
-        int cfg = Configure(folder, output, skipOwnershipCheck: true);
+        int cfg = Configure(folder, output, skipOwnershipCheck: true, driverRoot: driverRoot);
         if (cfg != 0) return 3;
 
         // Remember the previous VDDPATH so a failed install can restore it.
@@ -263,9 +263,10 @@ public static class VddInstaller
     /// <summary>
     /// Write the settings file into <paramref name="settingsFolder"/>, which must be FoldDeck's own settings folder.
     /// Starts from the existing file there, or from the bundled template when there is none, applies the foldable
-    /// mode catalogue (<see cref="VddSettingsXml.Apply"/>) and locks the folder ACL.
+    /// mode catalogue (<see cref="VddSettingsXml.Apply"/>) and locks the folder ACL. The template is read from
+    /// <paramref name="driverRoot"/> (default: <see cref="DefaultDriverRoot"/>).
     /// </summary>
-    public static int Configure(string settingsFolder, TextWriter output, bool skipOwnershipCheck = false)
+    public static int Configure(string settingsFolder, TextWriter output, bool skipOwnershipCheck = false, string? driverRoot = null)
     {
         try
         {
@@ -293,7 +294,7 @@ public static class VddInstaller
             Directory.CreateDirectory(settingsFolder);
             string file = Path.Combine(settingsFolder, "vdd_settings.xml");
             // An existing settings file is kept as the base; only a missing one is seeded from the bundle.
-            string existing = File.Exists(file) ? File.ReadAllText(file) : File.ReadAllText(Path.Combine(DefaultDriverRoot, "vdd", "vdd_settings.xml"));
+            string existing = File.Exists(file) ? File.ReadAllText(file) : File.ReadAllText(Path.Combine(driverRoot ?? DefaultDriverRoot, "vdd", "vdd_settings.xml"));
             // The catalogue is applied to the existing text, so settings already in the file are
             // the base that is rewritten.
             File.WriteAllText(file, VddSettingsXml.Apply(existing, ProvisionedCount, VddSettingsXml.FoldableCatalogue));
@@ -352,7 +353,9 @@ public static class VddInstaller
 
             // Remove the driver key only if install created VDDPATH (CreatedVddPath marker) and the key
             // is empty afterward.
-            if (OurValueOf(CreatedVddPathValue) is not null || Registry.LocalMachine.OpenSubKey(OurKey)?.GetValue(CreatedVddPathValue) is not null)
+            bool createdVddPath;
+            using (RegistryKey? marker = Registry.LocalMachine.OpenSubKey(OurKey)) createdVddPath = marker?.GetValue(CreatedVddPathValue) is not null;
+            if (OurValueOf(CreatedVddPathValue) is not null || createdVddPath)
             {
                 using RegistryKey? key = Registry.LocalMachine.OpenSubKey(MttKey, writable: true);
                 if (key is not null && key.ValueCount == 0 && key.SubKeyCount == 0)

@@ -76,74 +76,85 @@ public sealed class MediaFoundationEncoder : IDisposable
         Name = name;
         IsHardware = hardware;
 
-        (_inputStreamId, _outputStreamId) = ResolveStreamIds(transform);
-        IMFAttributes? attributes = transform.Attributes;
-
-        _async = attributes is not null && TryGetUInt32(attributes, TransformAttributeKeys.TransformAsync) == 1;
-        if (_async)
+        // What the constructor made before a step fails (an encoder that refuses the media types,
+        // say) is released here; Create then releases the transform.
+        try
         {
-            // Async MFTs refuse ProcessInput and other calls until this unlock attribute is set,
-            // so it must come before any streaming call.
-            attributes!.Set(TransformAttributeKeys.TransformAsyncUnlock, 1u);
-            _events = transform.QueryInterface<IMFMediaEventGenerator>();
+            (_inputStreamId, _outputStreamId) = ResolveStreamIds(transform);
+            IMFAttributes? attributes = transform.Attributes;
+
+            _async = attributes is not null && TryGetUInt32(attributes, TransformAttributeKeys.TransformAsync) == 1;
+            if (_async)
+            {
+                // Async MFTs refuse ProcessInput and other calls until this unlock attribute is set,
+                // so it must come before any streaming call.
+                attributes!.Set(TransformAttributeKeys.TransformAsyncUnlock, 1u);
+                _events = transform.QueryInterface<IMFMediaEventGenerator>();
+            }
+
+            attributes?.Set(LowLatencyAttribute, 1u);
+
+            bool d3dAware = attributes is not null && TryGetUInt32(attributes, TransformAttributeKeys.D3D11Aware) == 1;
+            if (hardware && d3dAware)
+            {
+                _deviceManager = MediaFactory.MFCreateDXGIDeviceManager();
+                Result reset = _deviceManager.ResetDevice(device);
+                reset.CheckError();
+                // The DXGI device manager goes to the MFT before any media type is set, so that type
+                // negotiation already knows it will receive D3D11 surfaces. If the encoder is not
+                // hardware or not D3D11-aware, frames are copied to system memory instead.
+                transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)_deviceManager.NativePointer);
+                _useSystemMemoryInput = false;
+            }
+            else
+            {
+                _useSystemMemoryInput = true;
+            }
+
+            _codecApi = new CodecApiClient(transform);
+            _codecApi.TrySetUInt32(CodecApiGuids.CommonRateControlMode, 0u); // CBR
+            _codecApi.TrySetBool(CodecApiGuids.LowLatencyMode, true);
+            _codecApi.TrySetBool(CodecApiGuids.CommonRealTime, true);
+
+            // Encoder MFTs expect the output (compressed) type before the input type; the input types
+            // they offer depend on the chosen output, so these two calls must stay in this order.
+            ConfigureOutputType();
+            ConfigureInputType();
+
+            // Bitrate, B-frame count and GOP are applied after the media types are set. Each call is a
+            // best-effort TrySet, so an encoder that ignores one still streams. GOP example: 30 fps
+            // gives 120 frames.
+            _codecApi.TrySetUInt32(CodecApiGuids.CommonMeanBitRate, (uint)(bitrateKbps * 1000L));
+            _codecApi.TrySetUInt32(CodecApiGuids.MpvDefaultBPictureCount, 0);
+            _codecApi.TrySetUInt32(CodecApiGuids.MpvGopSize, (uint)(fps * 4)); // GOP is 4 seconds
+
+            OutputStreamInfo info = transform.GetOutputStreamInfo(_outputStreamId);
+            // When the MFT allocates its own output samples, ProduceOutput passes no sample. Otherwise
+            // a buffer of _outputSampleSize is allocated for every ProcessOutput call.
+            _providesSamples = (info.Flags & (OutputStreamProvidesSamples | OutputStreamCanProvideSamples)) != 0;
+            // If the MFT reports size 0, the buffer is width*height bytes with a floor of 1 MiB. For
+            // example, 1920x1080 gives 2,073,600 bytes, while 640x480 (307,200) is raised to
+            // 1,048,576.
+            _outputSampleSize = info.Size > 0 ? info.Size : Math.Max(width * height, 1 << 20);
+
+            _converter = new Nv12Converter(device, context, width, height);
+
+            transform.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
+            transform.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
+
+            // A sync MFT can take input at any time, so it starts with one credit. An async MFT starts
+            // with none and gains one per METransformNeedInput event in PumpEvents.
+            _needInput = _async ? 0 : 1;
+            _log.Info("encode", $"{name}: {AnnexB.CodecName(codec)} {width}x{height}@{fps} {bitrateKbps} kbps " +
+                                $"({(hardware ? "hardware" : "software")}, {(_async ? "async" : "sync")}, " +
+                                $"{(_useSystemMemoryInput ? "system memory" : "D3D11")} input)");
         }
-
-        attributes?.Set(LowLatencyAttribute, 1u);
-
-        bool d3dAware = attributes is not null && TryGetUInt32(attributes, TransformAttributeKeys.D3D11Aware) == 1;
-        if (hardware && d3dAware)
+        catch
         {
-            _deviceManager = MediaFactory.MFCreateDXGIDeviceManager();
-            Result reset = _deviceManager.ResetDevice(device);
-            reset.CheckError();
-            // The DXGI device manager goes to the MFT before any media type is set, so that type
-            // negotiation already knows it will receive D3D11 surfaces. If the encoder is not
-            // hardware or not D3D11-aware, frames are copied to system memory instead.
-            transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)_deviceManager.NativePointer);
-            _useSystemMemoryInput = false;
+            _events?.Dispose();
+            _deviceManager?.Dispose();
+            throw;
         }
-        else
-        {
-            _useSystemMemoryInput = true;
-        }
-
-        _codecApi = new CodecApiClient(transform);
-        _codecApi.TrySetUInt32(CodecApiGuids.CommonRateControlMode, 0u); // CBR
-        _codecApi.TrySetBool(CodecApiGuids.LowLatencyMode, true);
-        _codecApi.TrySetBool(CodecApiGuids.CommonRealTime, true);
-
-        // Encoder MFTs expect the output (compressed) type before the input type; the input types
-        // they offer depend on the chosen output, so these two calls must stay in this order.
-        ConfigureOutputType();
-        ConfigureInputType();
-
-        // Bitrate, B-frame count and GOP are applied after the media types are set. Each call is a
-        // best-effort TrySet, so an encoder that ignores one still streams. GOP example: 30 fps
-        // gives 120 frames.
-        _codecApi.TrySetUInt32(CodecApiGuids.CommonMeanBitRate, (uint)(bitrateKbps * 1000L));
-        _codecApi.TrySetUInt32(CodecApiGuids.MpvDefaultBPictureCount, 0);
-        _codecApi.TrySetUInt32(CodecApiGuids.MpvGopSize, (uint)(fps * 4)); // GOP is 4 seconds
-
-        OutputStreamInfo info = transform.GetOutputStreamInfo(_outputStreamId);
-        // When the MFT allocates its own output samples, ProduceOutput passes no sample. Otherwise
-        // a buffer of _outputSampleSize is allocated for every ProcessOutput call.
-        _providesSamples = (info.Flags & (OutputStreamProvidesSamples | OutputStreamCanProvideSamples)) != 0;
-        // If the MFT reports size 0, the buffer is width*height bytes with a floor of 1 MiB. For
-        // example, 1920x1080 gives 2,073,600 bytes, while 640x480 (307,200) is raised to
-        // 1,048,576.
-        _outputSampleSize = info.Size > 0 ? info.Size : Math.Max(width * height, 1 << 20);
-
-        _converter = new Nv12Converter(device, context, width, height);
-
-        transform.ProcessMessage(TMessageType.NotifyBeginStreaming, UIntPtr.Zero);
-        transform.ProcessMessage(TMessageType.NotifyStartOfStream, UIntPtr.Zero);
-
-        // A sync MFT can take input at any time, so it starts with one credit. An async MFT starts
-        // with none and gains one per METransformNeedInput event in PumpEvents.
-        _needInput = _async ? 0 : 1;
-        _log.Info("encode", $"{name}: {AnnexB.CodecName(codec)} {width}x{height}@{fps} {bitrateKbps} kbps " +
-                            $"({(hardware ? "hardware" : "software")}, {(_async ? "async" : "sync")}, " +
-                            $"{(_useSystemMemoryInput ? "system memory" : "D3D11")} input)");
     }
 
     /// <summary>Starts Media Foundation once per process. Safe to call repeatedly.</summary>
