@@ -23,7 +23,7 @@ public sealed class FrameDecoder
         var frames = new List<LinkFrame>();
         var pos = 0;
         // Frame header is 8 bytes: "FD" magic, type, flags, then big-endian int32 payload length.
-        while (_length - pos >= 8)
+        while (_length - pos >= FrameCodec.HeaderSize)
         {
             var head = _buffer.AsSpan(pos);
             if (head[0] != (byte)'F' || head[1] != (byte)'D')
@@ -35,15 +35,15 @@ public sealed class FrameDecoder
                 throw new ProtocolException($"invalid length {len}");
             // Incomplete frame stays buffered for the next Feed; the type check waits until the
             // whole frame has arrived.
-            if (_length - pos - 8 < len)
+            if (_length - pos - FrameCodec.HeaderSize < len)
                 break;
             if (!FrameCodec.IsKnownType(type))
                 throw new ProtocolException($"unknown type 0x{type:x}");
             // Payload is copied out because the buffer is compacted and reused below.
             var copy = new byte[len];
-            head.Slice(8, len).CopyTo(copy);
+            head.Slice(FrameCodec.HeaderSize, len).CopyTo(copy);
             frames.Add(new LinkFrame((MessageType)type, flags, copy));
-            pos += 8 + len;
+            pos += FrameCodec.HeaderSize + len;
         }
         if (pos > 0)
         {

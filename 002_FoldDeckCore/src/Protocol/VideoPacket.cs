@@ -9,6 +9,7 @@ namespace FoldDeck.Core.Protocol;
 /// </summary>
 public static class VideoPacket
 {
+    public const int HeaderSize = 12;
     public const byte KeyframeFlag = 0x01;
     public const byte ConfigFlag = 0x02;
 

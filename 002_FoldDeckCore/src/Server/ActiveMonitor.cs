@@ -1,6 +1,6 @@
 namespace FoldDeck.Core.Server;
 
-/// <summary>One monitor currently being streamed — what QualityStatus accounting reports per stream.</summary>
+/// <summary>One monitor currently being streamed — as listed in SessionSnapshot.Monitors.</summary>
 public sealed record ActiveMonitor(
     string MonitorId,
     int StreamId,

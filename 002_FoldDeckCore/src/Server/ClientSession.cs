@@ -4,20 +4,18 @@ using System.Net.Sockets;
 using System.Threading.Channels;
 using FoldDeck.Core.Host;
 using FoldDeck.Core.Pairing;
-using System.Collections.Generic;
 using FoldDeck.Core.Security;
-using System.Numerics;
 using FoldDeck.Core.Protocol;
 using FoldDeck.Core.Vdd;
 
 namespace FoldDeck.Core.Server;
 
 /// <summary>
-/// One connected phone (design §8). Reads control frames, writes video + control through a single
-/// ordered writer, runs the keyframe-resync state machine when the copy-safe send queue backs up
-/// (design §11 L4), answers pings/quality, reprograms on topology deltas and threshold-gated
-/// bitrate steps (design §10), and enforces the <c>INPUT_ENABLED = false</c> read-only guard
-/// (design §13). Control frames are never preempted by video.
+/// One connected phone. Reads control frames, writes video + control through a single
+/// ordered writer, runs the keyframe-resync state machine when the copy-safe send queue backs up,
+/// answers pings/quality, reprograms on topology deltas and threshold-gated
+/// bitrate steps, and enforces the <c>INPUT_ENABLED = false</c> read-only guard.
+/// Control frames are never preempted by video.
 /// </summary>
 public sealed partial class ClientSession : IAsyncDisposable
 {
@@ -26,7 +24,7 @@ public sealed partial class ClientSession : IAsyncDisposable
 
     const int StepTimeoutSeconds = 20;                    // hello / auth below
     const int PairingTimeoutSeconds = 190;                // also the pairing-window length
-    const int IdleTimeoutSeconds = 12;                    // design §8: ping every 3 s
+    const int IdleTimeoutSeconds = 12;                    // silence that closes a streaming session
     const int VideoQueueDepth = 6;
 
     private readonly TcpClient _client;
@@ -97,7 +95,7 @@ public sealed partial class ClientSession : IAsyncDisposable
         _checkDisplay = checkDisplay;
         _checkLimiter = checkLimiter ?? new FoldDeck.Core.Check.CheckOnlyLimiter(null);
         _client = client;
-        _client.NoDelay = true;           // design §8: TCP_NODELAY on every link socket
+        _client.NoDelay = true;           // TCP_NODELAY on every link socket
         _stream = tlsStream ?? client.GetStream();  // v2 dial-in / serve: TLS over the TCP client; v1 (pre-v2) peers: the plaintext TcpClient stream.
         _identity = identity;
         _devices = devices;
@@ -307,7 +305,7 @@ public sealed partial class ClientSession : IAsyncDisposable
             // timeout, and the watchdog enforces the tighter limit.
             var waitSeconds = Phase == SessionPhase.AwaitingHello
                 ? Math.Clamp((handshakeDeadline - DateTime.UtcNow).TotalSeconds, 0.1, PairingTimeoutSeconds)
-                : IdleTimeoutSeconds + 12;
+                : 2 * IdleTimeoutSeconds;
             readTimeout.CancelAfter(TimeSpan.FromSeconds(waitSeconds));
             int read;
             try
@@ -573,11 +571,11 @@ public sealed partial class ClientSession : IAsyncDisposable
                         OnQuality(LinkJson.Decode<QualityReport>(frame));
                         break;
                     case MessageType.Control:
-                        EnterStreamPhase(frame.Type);
+                        RejectUnlessStreaming(frame.Type);
                         await OnControlAsync(LinkJson.Decode<ControlMessage>(frame)).ConfigureAwait(false);
                         break;
                     case MessageType.Input:
-                        EnterStreamPhase(frame.Type);
+                        RejectUnlessStreaming(frame.Type);
                         OnTouch(TouchPacket.Parse(frame.Payload.Span));
                         break;
                     case MessageType.Error:
@@ -593,18 +591,18 @@ public sealed partial class ClientSession : IAsyncDisposable
     private int _droppedUnauthenticated;
     public int DroppedUnauthenticated => _droppedUnauthenticated;
     public int DroppedCheckOnly => _droppedCheckOnly;
-    private static long s_totalDropped;
-    public static long TotalDroppedUnauthenticated => Interlocked.Read(ref s_totalDropped);
+    private static long s_totalDroppedUnauthenticated;
+    public static long TotalDroppedUnauthenticated => Interlocked.Read(ref s_totalDroppedUnauthenticated);
     /// <summary>
     /// CONTROL and INPUT are accepted only while Streaming. Any other phase closes the session;
     /// unauthenticated attempts are counted both for this session and across all sessions.
     /// </summary>
-    private void EnterStreamPhase(MessageType type)
+    private void RejectUnlessStreaming(MessageType type)
     {
         if (Phase == SessionPhase.Streaming) return;
         if (Phase == SessionPhase.CheckOnly) { Interlocked.Increment(ref _droppedCheckOnly); throw new ProtocolException($"{type} not allowed in a check-only session"); }
         Interlocked.Increment(ref _droppedUnauthenticated);
-        Interlocked.Increment(ref s_totalDropped);
+        Interlocked.Increment(ref s_totalDroppedUnauthenticated);
         _log.Warn("guard", $"{ConnectionId} {RemoteAddress} rejected unauthenticated {type}; closing");
         throw new ProtocolException($"{type} before authentication");
     }
@@ -840,7 +838,7 @@ public sealed partial class ClientSession : IAsyncDisposable
     private void ForEachStream(Action<IMonitorStream> action)
     {
         List<IMonitorStream> snapshot;
-        lock (_streamsGate) snapshot = _streams.Values.Select(e => e.Stream).Where(s => s is not null).Cast<IMonitorStream>().ToList();
+        lock (_streamsGate) snapshot = _streams.Values.Select(e => e.Stream).OfType<IMonitorStream>().ToList();
         snapshot.ForEach(action);
     }
 
@@ -854,21 +852,19 @@ public sealed partial class ClientSession : IAsyncDisposable
             Interlocked.Increment(ref _droppedForRemoved);
             return;
         }
-        // The buffer reuses StepTimeoutSeconds (20) as the combined header size: an 8-byte frame
-        // header followed by a 12-byte video header, then the payload. A 1000-byte frame therefore
-        // takes 1020 bytes.
-        var frameData = new byte[StepTimeoutSeconds + frame.Data.Length];
-        // The frame-header length field reuses IdleTimeoutSeconds (12) as the video-header size,
-        // so it counts the video header plus payload and excludes the 8-byte frame header. For
-        // 1000 bytes of data it is 1012.
-        FrameCodec.WriteHeader(frameData, MessageType.Video, 0, IdleTimeoutSeconds + frame.Data.Length);
+        // The buffer holds an 8-byte frame header followed by a 12-byte video header, then the
+        // payload. A 1000-byte frame therefore takes 1020 bytes.
+        var frameData = new byte[FrameCodec.HeaderSize + VideoPacket.HeaderSize + frame.Data.Length];
+        // The frame-header length field counts the video header plus payload and excludes the
+        // 8-byte frame header. For 1000 bytes of data it is 1012.
+        FrameCodec.WriteHeader(frameData, MessageType.Video, 0, VideoPacket.HeaderSize + frame.Data.Length);
         // The video header begins at offset 8, immediately after the frame header.
         // ForRemovedStream reads byte 8 as the stream id, so the id has to stay the first byte
         // written here.
-        VideoPacket.WriteHeader(frameData.AsSpan(8), entry.StreamId, frame.Keyframe, frame.Config, frame.PtsMicros);
+        VideoPacket.WriteHeader(frameData.AsSpan(FrameCodec.HeaderSize), entry.StreamId, frame.Keyframe, frame.Config, frame.PtsMicros);
         // The payload is copied in at offset 20, so the bytes are owned before they are buffered
         // and the encoder may reuse its own buffer.
-        frame.Data.Span.CopyTo(frameData.AsSpan(StepTimeoutSeconds));
+        frame.Data.Span.CopyTo(frameData.AsSpan(FrameCodec.HeaderSize + VideoPacket.HeaderSize));
 
         if (frame.Config)
         {
@@ -876,9 +872,9 @@ public sealed partial class ClientSession : IAsyncDisposable
             {
                 entry.LastConfig = frameData;
                 // The config is stored whether or not the stream has been announced. Before
-                // STREAM_CREATED it is not sent; the next resync resends it together with a
+                // MONITOR_READY it is not sent; the next resync resends it together with a
                 // keyframe.
-                if (!entry.Announced) return;   // STREAM_CREATED still in flight; the stored config is resent with a later keyframe
+                if (!entry.Announced) return;   // MONITOR_READY still in flight; the stored config is resent with a later keyframe
             }
             EnqueueControl(frameData);                  // configs are never dropped and never preempted
             return;
@@ -898,7 +894,7 @@ public sealed partial class ClientSession : IAsyncDisposable
                 entry.ResendConfigWithNextKeyframe = false;
             }
             if (config is not null)
-                EnqueueControl(config);                 // resend the stream's last config before the keyframe (design §11)
+                EnqueueControl(config);                 // resend the stream's last config before the keyframe
             EnqueueControl(frameData);                  // control channel: a keyframe is never dropped
             // The flag is cleared after the keyframe has been queued, which re-enables P-frames
             // that follow it.
@@ -998,7 +994,7 @@ public sealed partial class ClientSession : IAsyncDisposable
                 var png = await _checkDisplay.ShowPatternAsync(spec, token).ConfigureAwait(false);
                 // Patterns larger than 1 MiB are refused before being base64-encoded into one JSON
                 // frame.
-                if (png.Length > 1048576)
+                if (png.Length > HostStreamingOptions.MaxTestPatternBytes)
                     throw new InvalidOperationException($"test pattern is {png.Length} B (> 1 MiB)");
                 // abandon decides between the worker and the budget timeout: 1 means the worker
                 // sends, 2 means the timeout reports the failure. Only one of them ever reports to
@@ -1142,8 +1138,8 @@ public sealed partial class ClientSession : IAsyncDisposable
     /// and keyframe frames go through the control channel with the same layout, so they are
     /// filtered as well.
     /// </summary>
-    private bool ForRemovedStream(byte[] encoded) => encoded.Length > 8 && encoded[2] == (byte)MessageType.Video
-        && !_removedStreamIds.IsEmpty && _removedStreamIds.ContainsKey(encoded[8]);
+    private bool ForRemovedStream(byte[] encoded) => encoded.Length > FrameCodec.HeaderSize && encoded[2] == (byte)MessageType.Video
+        && !_removedStreamIds.IsEmpty && _removedStreamIds.ContainsKey(encoded[FrameCodec.HeaderSize]);
 
     /// <summary>Buffered frames dropped because their stream was removed (removal race, observability tally).</summary>
     public int DroppedForRemovedStreams => _droppedForRemoved;

@@ -36,7 +36,7 @@ public sealed class LinkServer : IAsyncDisposable
     /// Encoded Error frame (code "version") sent to a v1 phone before the connection is closed.
     /// </summary>
     public static readonly byte[] V1VersionError = FrameCodec.Encode(
-        LinkJson.ToFrame(new ErrorMessage("version", "This PC runs FoldDeck 2. Update the FoldDeck app on your phone.", null), MessageType.Error)).ToArray();
+        LinkJson.ToFrame(new ErrorMessage("version", "This PC runs FoldDeck 2. Update the FoldDeck app on your phone.", null), MessageType.Error));
 
     /// <summary>Pairing-failure throttle shared across connections.</summary>
     public PairingThrottle Throttle { get; } = new();
@@ -190,12 +190,12 @@ public sealed class LinkServer : IAsyncDisposable
             // the property changes meanwhile.
             var cert = TlsCertificate;
             var ssl = new System.Net.Security.SslStream(client.GetStream(), leaveInnerStreamOpen: false);
-            using (var sniff = CancellationTokenSource.CreateLinkedTokenSource(token))
+            using (var handshakeTimeout = CancellationTokenSource.CreateLinkedTokenSource(token))
             {
                 // The TLS handshake gets its own 10 second limit, separate from the 2 second sniff
                 // window.
-                sniff.CancelAfter(TimeSpan.FromSeconds(10));
-                await ssl.AuthenticateAsServerAsync(Security.TlsIdentity.ServerOptions(cert), sniff.Token).ConfigureAwait(false);
+                handshakeTimeout.CancelAfter(TimeSpan.FromSeconds(10));
+                await ssl.AuthenticateAsServerAsync(Security.TlsIdentity.ServerOptions(cert), handshakeTimeout.Token).ConfigureAwait(false);
             }
             var tlsProblem = Security.TlsIdentity.CheckNegotiated(ssl);
             if (tlsProblem != null)
@@ -208,10 +208,10 @@ public sealed class LinkServer : IAsyncDisposable
                 return;
             }
             // The certificate actually presented; the configured one is the fallback if negotiation didn't report it.
-            var cb = Security.TlsIdentity.ChannelBinding(ssl.LocalCertificate ?? cert);
+            var channelBinding = Security.TlsIdentity.ChannelBinding(ssl.LocalCertificate ?? cert);
             // Once StartSession returns, the session owns the client and stream, so the finally
             // must not dispose them.
-            StartSession(client, ssl, cb);
+            StartSession(client, ssl, channelBinding);
             handedOff = true;
         }
         catch (Exception ex) when (ex is OperationCanceledException or IOException or SocketException
@@ -235,9 +235,9 @@ public sealed class LinkServer : IAsyncDisposable
         try { return c.Client.RemoteEndPoint?.ToString() ?? "?"; } catch { return "?"; }
     }
 
-    private void StartSession(TcpClient client, System.IO.Stream? tls, byte[]? cb)
+    private void StartSession(TcpClient client, System.IO.Stream? tls, byte[]? channelBinding)
     {
-        var session = new ClientSession(client, _identity, _devices, _pairingCode, _factory, _options, _log, Throttle, CheckOnlyDisplay, CheckOnlyLimiter, tls, cb);
+        var session = new ClientSession(client, _identity, _devices, _pairingCode, _factory, _options, _log, Throttle, CheckOnlyDisplay, CheckOnlyLimiter, tls, channelBinding);
         // Added before RunAsync, so the Closed handler always finds an entry to remove.
         _sessions[session.ConnectionId] = session;
         session.Changed += _ => SessionsChanged?.Invoke();
