@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace FoldDeck.Core.Check;
 
 /// <summary>
-/// Rate limit for display check requests (ch13): one request per 30 s overall
+/// Rate limit for display check requests: one request per 30 s overall
 /// and per device, so a client cannot flash the monitor in a loop. Kept as a
 /// pure, clock-driven class so the rule is testable.
 /// </summary>

@@ -10,7 +10,7 @@ using FoldDeck.Core.Host;
 namespace FoldDeck.Core.Discovery;
 
 /// <summary>
-/// USB transport (principle 5, point 2): when adb is available we keep
+/// USB transport: when adb is available we keep
 /// "adb reverse tcp:47831 tcp:&lt;port&gt;" active for every connected device,
 /// which makes any plug work as if it were localhost with zero native
 /// code. If adb is missing we simply log — the user still connects by
@@ -90,7 +90,7 @@ public sealed class AdbReverseHelper : IAsyncDisposable
                     lock (_mapped) already = _mapped.Contains(serial);
                     if (already) continue;
                     var result = await RunAsync(
-                        $"-s {serial} reverse tcp:{47831} tcp:{_port}", token).ConfigureAwait(false);
+                        $"-s {serial} reverse tcp:47831 tcp:{_port}", token).ConfigureAwait(false);
                     // RunAsync returns stdout and stderr joined together, so any "error" text from
                     // either stream counts as a failure and the device is retried on the next
                     // tick.

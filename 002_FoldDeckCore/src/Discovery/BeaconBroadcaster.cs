@@ -14,7 +14,7 @@ using FoldDeck.Core.Protocol;
 namespace FoldDeck.Core.Discovery;
 
 /// <summary>
-/// Presence beacon (principle 4): broadcasts <c>FOLDDECK1 &lt;json&gt;</c> on
+/// Presence beacon: broadcasts <c>FOLDDECK1 &lt;json&gt;</c> on
 /// every active IPv4 subnet every two seconds while the host is running. It is
 /// enough for "host is here" detection that survives routers which do not
 /// forward mDNS. On loss of link the next tick rebinds to the new interface.

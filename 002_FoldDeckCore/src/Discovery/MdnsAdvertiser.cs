@@ -6,7 +6,7 @@ using FoldDeck.Core.Host;
 namespace FoldDeck.Core.Discovery;
 
 /// <summary>
-/// Principle 4/6: advertises the host via mDNS/DNS-SD as
+/// Advertises the host via mDNS/DNS-SD as
 /// <c>&lt;name&gt;._folddeck._tcp.local</c> with TXT id / name / os / v. If the
 /// multicast socket cannot be opened (firewall policy, no suitable NIC) the
 /// advertiser degrades silently — UDP beacons and the USB path still work.
@@ -38,7 +38,7 @@ public sealed class MdnsAdvertiser : IDisposable
             _profile.AddProperty("id", _identity.HostId);
             _profile.AddProperty("name", _identity.HostName);
             _profile.AddProperty("os", _identity.Os);
-            _profile.AddProperty("v", 1.ToString());
+            _profile.AddProperty("v", "1");
             _discovery = new ServiceDiscovery();
             _discovery.Advertise(_profile);
             // Announce sends the records right away, without waiting for peers to query.

@@ -3,8 +3,7 @@ using FoldDeck.Core.Protocol;
 namespace FoldDeck.Core.Server;
 
 /// <summary>
-/// Congestion response keyed on the phone's in-band reports (<see cref="QualityReportControlPacket"/>,
-/// docs/NETWORK_STRATEGY.md §"Adaptive bitrate and framerate"): queue depth and dropped-frame deltas
+/// Congestion response keyed on the phone's in-band reports (<see cref="QualityReport"/>): queue depth and dropped-frame deltas
 /// are the dominant signal, RTT is the early warning, decoded FPS the last resort — encoded avgFPS is
 /// deliberately NOT an input (undercounts idle frames, overcounts repeats on Android).
 ///
@@ -43,7 +42,7 @@ public sealed class AdaptiveBitrateController
 
     public int CurrentFps { get; private set; }
 
-    /// <summary>Conservative size estimate for the initial level (NETWORK_STRATEGY's RTX/AV1 row).</summary>
+    /// <summary>Conservative size estimate for the initial level.</summary>
     public static int EstimateKbps(int width, int height, int fps, int maxKbps)
         => (int)Math.Clamp((long)width * height * fps * 0.07 / 1000d, Math.Min(1_500, maxKbps), maxKbps);
 

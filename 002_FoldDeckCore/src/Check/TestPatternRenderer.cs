@@ -11,14 +11,14 @@ using FoldDeck.Core.Vdd;
 
 namespace FoldDeck.Core.Check;
 
-/// <summary>Display the VDD created for a check (ch13).</summary>
+/// <summary>Display the VDD created for a check.</summary>
 public sealed record CheckDisplay(string Label, int WidthPx, int HeightPx, int RefreshHz);
 
 /// <summary>What the test pattern needs to know about the display that was just created.</summary>
 public sealed record TestPatternSpec(string MonitorLabel, int WidthPx, int HeightPx, int RefreshHz, string HostName);
 
 /// <summary>
-/// Seam over the part of a display check (ch13) that touches the OS.
+/// Seam over the part of a display check that touches the OS.
 /// </summary>
 public interface ICheckOnlyDisplay
 {
@@ -33,7 +33,7 @@ public interface ICheckOnlyDisplay
 }
 
 /// <summary>
-/// Renders the server-side test pattern (ch13 check.pattern): a PNG of the
+/// Renders the server-side test pattern: a PNG of the
 /// exact display size — colour bars with a 1px white border, a dark card in
 /// the middle, a filled teal marker in the top-left corner and teal corner
 /// outlines elsewhere, so clipping and an off-by-N inset show which edge is short.
