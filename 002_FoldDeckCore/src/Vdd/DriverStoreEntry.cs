@@ -3,7 +3,7 @@ namespace FoldDeck.Core.Vdd;
 /// <summary>
 /// What is known about one mttvdd.inf_ package in the driver store, in the
 /// terms of VddPackageIdentity.Verify: four INF/catalog fields that must all be
-/// readable and pinned (§4.6), and a registration flag that must be a
+/// readable and pinned, and a registration flag that must be a
 /// confirmed true.
 /// </summary>
 public sealed record DriverStoreEntry(string PublishedName, bool InfPresent, string? InfSha256,

@@ -10,7 +10,7 @@ public static class VddDriverRemoval
     public const int ExitDriverNotInstalled = 9;
 
     /// <summary>
-    /// Mirrors <c>resolve_publish_xml</c> (§4.8): the recorded PublishedInf
+    /// Mirrors <c>resolve_publish_xml</c>: the recorded PublishedInf
     /// only counts when it still names a package whose metadata says Ours. A
     /// recorded name that is not a published name (<see cref="VddInfText.IsPublishedInfName"/>)
     /// or now belongs to another package is Foreign; one that can no longer be
@@ -70,7 +70,7 @@ public static class VddDriverRemoval
     }
 
     /// <summary>
-    /// The uninstall flow (OWNERSHIP-DOCTRINE §4.9): the recorded PublishedInf
+    /// The uninstall flow: the recorded PublishedInf
     /// (re-verified against the four-field identity first) plus every staged
     /// oemNN whose INF hash matches pinned material and whose identity Verify
     /// proves is OURS, each deleted via
@@ -127,7 +127,7 @@ public static class VddDriverRemoval
         {
             // A pinned INF hash alone is not enough to act on a staged oemNN:
             // the bytes can match while the metadata says the package belongs
-            // to someone else (§4.6), so Verify decides whether it is OURS.
+            // to someone else, so Verify decides whether it is OURS.
             if (!VddOwnership.IsKnownPinned(infSha) ||
                 !VddInfText.IsPublishedInfName(publishedName) || publishedNames.Contains(publishedName, StringComparer.OrdinalIgnoreCase) ||
                 VddOwnership.SameDriverName(publishedName, recorded))
@@ -164,10 +164,10 @@ public static class VddDriverRemoval
             log.WriteLine($"vdd-uninstall: pnputil /delete-driver {publishedName} /uninstall /force exit {code}");
             // Any other exit than 0 or 3010 (reboot required) does not always
             // mean the package survived: re-verify before counting it as a failure.
-            var verified = false;
+            var exitCodeSucceeded = false;
             if (code is 0 or 3010)
             {
-                verified = true;
+                exitCodeSucceeded = true;
             }
             else
             {
@@ -184,7 +184,7 @@ public static class VddDriverRemoval
                 }
             }
 
-            if (verified)
+            if (exitCodeSucceeded)
             {
                 deleted.Add(publishedName);
             }

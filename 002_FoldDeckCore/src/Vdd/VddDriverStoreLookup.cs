@@ -88,7 +88,7 @@ public static class VddDriverStoreLookup
             {
                 log.WriteLine($@"vdd: {publishedName}: unreadable driver package key(s) {string.Join(", ", maybeOurs)} under HKLM\{root}");
             }
-            log.WriteLine($@"vdd: {publishedName}: no key maps to it under HKLM\{root} ({seen} keys); a registry not-found is unknown, never absent (F7)");
+            log.WriteLine($@"vdd: {publishedName}: no key maps to it under HKLM\{root} ({seen} keys); a registry not-found is unknown, never absent");
             // The first root that exists decides: a not-found here returns without reading the
             // later roots in DriverPackagesKeys.
             return new PackageMatch(Registered: false, MaybeOurs: maybeOurs.Count > 0, Key: null, KeyPath: root);
@@ -299,9 +299,8 @@ public static class VddDriverStoreLookup
                 else
                 {
                     storeInfSha256 = fs.Sha256(storeInf);
-                    (string? providerFromApi, int providerError) = Safe(() => api.Provider(storeInf));
-                    provider = providerFromApi;
-                    if (providerFromApi is null)
+                    (provider, int providerError) = Safe(() => api.Provider(storeInf));
+                    if (provider is null)
                     {
                         log.WriteLine($"vdd: {publishedName}: Provider unreadable from {storeInf} (SetupGetLineTextW error {FormatError(providerError)})");
                     }
@@ -352,7 +351,7 @@ public static class VddDriverStoreLookup
     public static OemInfScan ScanOemInfs(string windowsDir, ISetupApiInf api, IDriverStoreFiles fs, TextWriter log)
     {
         string infDir = windowsDir.TrimEnd('\\', '/') + @"\INF";
-        var used = new List<(string Name, string? Sha256)>();
+        var matches = new List<(string Name, string? Sha256)>();
         var unreadable = new List<string>();
         IReadOnlyList<string> candidates;
         try
@@ -364,7 +363,7 @@ public static class VddDriverStoreLookup
             log.WriteLine($"vdd: {infDir} not listable ({ex.GetType().Name}: {ex.Message})");
             // "*" stands for every INF, because with the folder unlistable no entry can be ruled
             // out.
-            return new OemInfScan(used, ["*"]);
+            return new OemInfScan(matches, ["*"]);
         }
         // Sorting ignores case, so the log order and the order of results stay the same from run
         // to run.
@@ -380,7 +379,7 @@ public static class VddDriverStoreLookup
                 log.WriteLine($"vdd: scan: {name}: SetupQueryInfOriginalFileInformationW failed (error {FormatError(error)})");
                 continue;
             }
-            if (!VddOwnership.SameDriverName(info.OriginalInfName, "mttvdd.inf"))
+            if (!VddOwnership.SameDriverName(info.OriginalInfName, VddPackageIdentity.OriginalInfName))
             {
                 continue;
             }
@@ -395,9 +394,9 @@ public static class VddDriverStoreLookup
             {
             }
             log.WriteLine($"vdd: scan: {name}: OriginalInfName {info.OriginalInfName}");
-            used.Add((name, sha));
+            matches.Add((name, sha));
         }
-        return new OemInfScan(used, unreadable);
+        return new OemInfScan(matches, unreadable);
     }
 
 }

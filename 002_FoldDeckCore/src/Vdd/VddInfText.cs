@@ -176,7 +176,7 @@ public static class VddInfText
     /// </summary>
     public static bool UnreadableKeyMayBeOurs(string? packageId)
     {
-        return !IsPackageId(packageId) || VddOwnership.SameDriverName(OriginalNameFromPackageId(packageId), "mttvdd.inf");
+        return !IsPackageId(packageId) || VddOwnership.SameDriverName(OriginalNameFromPackageId(packageId), VddPackageIdentity.OriginalInfName);
     }
 
     /// <summary>True for a published driver-store INF name ("oemNN.inf"); file stems are not accepted.</summary>

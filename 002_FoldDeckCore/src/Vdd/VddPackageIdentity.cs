@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 namespace FoldDeck.Core.Vdd;
 
 /// <summary>
-/// The digest-pinned identity of OUR MttVDD driver package (§4.6) and the rule
+/// The digest-pinned identity of OUR MttVDD driver package and the rule
 /// Verify applies to any candidate published package.
 /// </summary>
 public static class VddPackageIdentity
@@ -18,7 +18,7 @@ public static class VddPackageIdentity
     /// <summary>
     /// The catalog digests accepted as OUR signed build: the pinned mttvdd.cat.
     /// This is an allowlist tier only: membership alone never makes a package
-    /// ours (§4.6).
+    /// ours.
     /// </summary>
     public static IReadOnlyList<string> KnownPinnedCatSha256 { get; } =
         new ReadOnlyCollection<string>([OurCatSha256]);
@@ -28,8 +28,8 @@ public static class VddPackageIdentity
         sha != null && KnownPinnedCatSha256.Contains(sha, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Four-field identity matching over a driver-store / inventory entry
-    /// (§4.6): <see cref="PublishedInfVerdict.Ours"/> only when Original Name,
+    /// Four-field identity matching over a driver-store / inventory entry:
+    /// <see cref="PublishedInfVerdict.Ours"/> only when Original Name,
     /// Provider, the INF hash and the catalog hash match FoldDeck's package.
     /// <see cref="PublishedInfVerdict.Absent"/> when the oemNN no longer exists.
     /// <see cref="PublishedInfVerdict.Unverified"/> when the entry cannot be
@@ -44,7 +44,7 @@ public static class VddPackageIdentity
             return (PublishedInfVerdict.Absent, e.PublishedName + ": not in %windir%\\INF and no driver package registered");
         }
 
-        // §4.6: Absent means removed from %windir%\INF AND not registered (both
+        // Absent means removed from %windir%\INF AND not registered (both
         // confirmed). Partial = at least one confirmed true and the other
         // unknown/false: do NOT delete anything — Unverified, reason distinguishes.
         if (!e.InfPresent && !e.PackageRegistered)

@@ -1,7 +1,7 @@
 namespace FoldDeck.Core.Vdd;
 
 /// <summary>
-/// Teacher rule: a window on the companion virtual display may not remain there after the phone is gone. The move is
+/// Quarantine rule: a window on the companion virtual display may not remain there after the phone is gone. The move is
 /// proportional (kept offset is clamped only if it would spill off-screen) and the cursor is clamped with it.
 /// Only trigger: the companion's disconnect. Everything here is pure so the rule is testable without hardware.
 /// </summary>

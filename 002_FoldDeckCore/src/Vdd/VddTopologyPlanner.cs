@@ -5,7 +5,7 @@ namespace FoldDeck.Core.Vdd;
 /// <summary>
 /// Pure decide-what-to-enable step of the Virtual Display Driver's CCD aggregation.
 ///
-/// Naive SDC=USE_SUPPLIED + DYNAMICALLY_AWARE + RELUCTANT using the persisted blob's paths often
+/// Naive SDC_USE_SUPPLIED_DISPLAY_CONFIG + DYNAMICALLY_AWARE + RELUCTANT using the persisted blob's paths often
 /// left the VDD inactive on this project's RTX machine: if even one of the persisted paths fails
 /// to validate, the whole call rejects with ERROR_INVALID_PARAMETER; RELUCTANT partial-apply
 /// wasn't something we could rely on; the persisted blob itself is inherited garbage.
@@ -28,7 +28,7 @@ namespace FoldDeck.Core.Vdd;
 /// </summary>
 public static class VddTopologyPlanner
 {
-    /// <param name="active">Active paths from <c>QueryDisplayConfig(QDC_ACTIVE_PATHS)</c>.</param>
+    /// <param name="active">Active paths from <c>QueryDisplayConfig(QDC_ONLY_ACTIVE_PATHS)</c>.</param>
     /// <param name="all">All paths from <c>QDC_ALL_PATHS</c>, same enumeration order.</param>
     /// <param name="wantActiveVdd">
     /// How many VDD paths to end up ACTIVE once complete. The caller gets VddApp's observed

@@ -88,7 +88,7 @@ public class VddDisplayControllerTests
         c.FoldNotice += notices.Enqueue;
         c.BlankWhileFoldedChanged += on => { if (on) blank.TrySetResult(); };
         await c.UnfoldAsync(Mode, default);
-        _d.DetachError = 31;
+        _d.DetachError = VddDetachProcedure.ErrorLayoutWouldChange;
 
         Assert.True((await c.FoldAsync(default)).LayoutRestored);
         await blank.Task.WaitAsync(TimeSpan.FromSeconds(10));

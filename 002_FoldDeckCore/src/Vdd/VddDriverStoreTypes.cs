@@ -10,7 +10,7 @@ public sealed record DriverPackageKey(string Id, bool Readable, string Published
 public sealed record DriverPackagesView(bool RootReadable, IEnumerable<DriverPackageKey> Keys);
 public sealed record InfOriginalFileInfo(string OriginalInfName, string OriginalCatalogName);
 /// <summary>
-/// Oem and Catalog pair each matching installation file with its catalog; Unqueryable lists files
-/// whose details could not be read.
+/// PublishedName and InfSha256 pair each matching installation file with its hash; Unreadable lists
+/// files whose details could not be read.
 /// </summary>
-public sealed record OemInfScan(IReadOnlyList<(string Oem, string Catalog)> MttVdd, IReadOnlyList<string> Unqueryable);
+public sealed record OemInfScan(IReadOnlyList<(string PublishedName, string InfSha256)> MttVdd, IReadOnlyList<string> Unreadable);
