@@ -66,11 +66,11 @@ public partial class FoldDeckApp : System.Windows.Application
 		{
 			// Reads an optional integer argument at position i, falling back to def when it is
 			// absent or not a number.
-			int I(int i, int def) => args.Length > i && int.TryParse(args[i], out var v) ? v : def;
+			int IntArgOrDefault(int i, int def) => args.Length > i && int.TryParse(args[i], out var v) ? v : def;
 			var path = System.IO.Path.Combine(AppSettings.DefaultFolder(), "vdd-bench.jsonl");
 			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
 			using var w = new System.IO.StreamWriter(path, append: false) { AutoFlush = true };
-			Shutdown(VddInstaller.Bench(I(1, 10), I(2, 2176), I(3, 1812), I(4, 120), w));
+			Shutdown(VddInstaller.Bench(IntArgOrDefault(1, 10), IntArgOrDefault(2, 2176), IntArgOrDefault(3, 1812), IntArgOrDefault(4, 120), w));
 			return;
 		}
 

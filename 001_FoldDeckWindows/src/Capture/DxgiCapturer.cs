@@ -207,8 +207,8 @@ public sealed class DxgiCapturer : IDisposable
         }
         var desc = new Texture2DDescription
         {
-            Width = (uint)source.Width,
-            Height = (uint)source.Height,
+            Width = source.Width,
+            Height = source.Height,
             MipLevels = 1,
             ArraySize = 1,
             Format = source.Format,

@@ -88,8 +88,8 @@ public sealed class VddDisplayProbe : IVddDisplayProbe
     internal static string InstanceIdOf(string devicePath)
     {
         string id = devicePath.StartsWith(@"\\?\", StringComparison.Ordinal) ? devicePath[4..] : devicePath;
-        int guid = id.LastIndexOf("#{", StringComparison.Ordinal);
-        return (guid >= 0 ? id[..guid] : id).Replace('#', '\\');
+        int guidStart = id.LastIndexOf("#{", StringComparison.Ordinal);
+        return (guidStart >= 0 ? id[..guidStart] : id).Replace('#', '\\');
     }
 
     /// <summary>Whether the device node's hardware ids include the driver's Root\MttVDD.</summary>

@@ -17,7 +17,7 @@ public static class VddInstaller
 {
     /// <summary>HKLM FoldDeck marker key holding the "installed" value and the PublishedInf oem inf name.</summary>
     public const string OurKey = @"SOFTWARE\Dalmedor\FoldDeck";
-    public const string OurValue = "InstalledVdd";
+    public const string InstalledVddValue = "InstalledVdd";
     public const string PublishedInfValue = "PublishedInf";
 
     /// <summary>The driver's registry key and the value that points it at its settings folder.</summary>
@@ -44,7 +44,7 @@ public static class VddInstaller
     {
         using RegistryKey? k = Registry.LocalMachine.OpenSubKey(OurKey);
         // A marker of any value type counts as installed.
-        return k?.GetValue(OurValue) is not null;
+        return k?.GetValue(InstalledVddValue) is not null;
     }
 
     /// <summary>The PublishedInf oem inf recorded at install (e.g. oem9.inf), or null if none recorded. Only a hint; removal relies on <see cref="VddDriverRemoval.VerifiedRecordedInf"/>.</summary>
@@ -107,8 +107,7 @@ public static class VddInstaller
         bool hadSettings = File.Exists(Path.Combine(folder, "vdd_settings.xml"));
 
         // Write the settings before the device node exists.
-        int cfg = Configure(folder, output, skipOwnershipCheck: true, driverRoot: driverRoot);
-        if (cfg != 0) return 3;
+        if (Configure(folder, output, skipOwnershipCheck: true, driverRoot: driverRoot) != 0) return 3;
 
         // Remember the previous VDDPATH so a failed install can restore it.
         bool createdVddPathNow = false;
@@ -136,9 +135,8 @@ public static class VddInstaller
         if (vddOwnership.Owner == VddOwner.OurExisting && vddOwnership.DevicePresent)
         {
             // Our device node already exists: re-publish the driver package instead of creating a new node.
-            (int pnpExit, string _) = DriverInstaller.RunPnputil($"/add-driver \"{inf}\" /install", output);
-            output.WriteLine($"vdd-install: pnputil /add-driver exit {pnpExit}");
-            installExit = pnpExit;
+            (installExit, _) = DriverInstaller.RunPnputil($"/add-driver \"{inf}\" /install", output);
+            output.WriteLine($"vdd-install: pnputil /add-driver exit {installExit}");
             // pnputil exits 0, 259 and 3010 are all accepted. 3010 is the Windows "success, reboot
             // required" code.
             if (installExit is not (0 or 259 or 3010)) return 3;
@@ -389,7 +387,7 @@ public static class VddInstaller
             ours?.DeleteValue(CreatedVddPathValue, throwOnMissingValue: false);
             if (confirmed)
             {
-                ours?.DeleteValue(OurValue, throwOnMissingValue: false);
+                ours?.DeleteValue(InstalledVddValue, throwOnMissingValue: false);
                 ours?.DeleteValue(PublishedInfValue, throwOnMissingValue: false);
                 output.WriteLine("vdd-uninstall: FoldDeck marker and PublishedInf cleared");
             }

@@ -156,11 +156,11 @@ public sealed class VirtualDisplayManager : IDisposable
             // Position returns an unchanged snapshot on any failure. The target is still active
             // from EnsureActive, so this index is expected to be found.
             int targetIndex = FindPath(positioned, target);
-            DisplayConfigApi.DISPLAYCONFIG_PATH_INFO added2 = positioned.Paths[targetIndex];
-            string gdi = DisplayConfigApi.SourceGdiName(in added2.sourceInfo)
+            DisplayConfigApi.DISPLAYCONFIG_PATH_INFO targetPath = positioned.Paths[targetIndex];
+            string gdi = DisplayConfigApi.SourceGdiName(in targetPath.sourceInfo)
                 ?? throw new InvalidOperationException("could not resolve the new monitor's GDI device name");
             DisplayConfigApi.DISPLAYCONFIG_SOURCE_MODE source =
-                positioned.Modes[(int)added2.sourceInfo.modeInfoIdx].sourceMode;
+                positioned.Modes[(int)targetPath.sourceInfo.modeInfoIdx].sourceMode;
             var bounds = new Rectangle(source.position.x, source.position.y, (int)source.width, (int)source.height);
             _log.Info("display", $"VDD monitor {gdi} at {bounds} ({mode}); {timing}");
             return new VirtualDisplay(slot, gdi, bounds, (int)source.width, (int)source.height, mode.RefreshHz);

@@ -212,24 +212,24 @@ public sealed class WindowsVddMarkerStore : IVddMarkerStore
     public string? PublishedInf => VddInstaller.RecordedPublishedInf();
     public void SetInstalled(string? publishedInf)
     {
-        using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Dalmedor\FoldDeck")!;
-        key.SetValue("InstalledVdd", 1, RegistryValueKind.DWord);
+        using var key = Registry.LocalMachine.CreateSubKey(VddInstaller.OurKey)!;
+        key.SetValue(VddInstaller.InstalledVddValue, 1, RegistryValueKind.DWord);
         // An empty published name leaves any previously recorded value in place.
         if (!string.IsNullOrEmpty(publishedInf))
-            key.SetValue("PublishedInf", publishedInf);
+            key.SetValue(VddInstaller.PublishedInfValue, publishedInf);
     }
     public void DropPublishedInf()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Dalmedor\FoldDeck", true);
+        using var key = Registry.LocalMachine.OpenSubKey(VddInstaller.OurKey, true);
         // Deleting with throwOnMissing false makes both removals no-ops when the value or key is
         // absent.
-        key?.DeleteValue("PublishedInf", false);
+        key?.DeleteValue(VddInstaller.PublishedInfValue, false);
     }
     public void ClearMarker()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Dalmedor\FoldDeck", true);
-        key?.DeleteValue("InstalledVdd", false);
-        key?.DeleteValue("PublishedInf", false);
+        using var key = Registry.LocalMachine.OpenSubKey(VddInstaller.OurKey, true);
+        key?.DeleteValue(VddInstaller.InstalledVddValue, false);
+        key?.DeleteValue(VddInstaller.PublishedInfValue, false);
     }
 
 }

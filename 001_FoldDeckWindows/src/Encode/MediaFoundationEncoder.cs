@@ -98,8 +98,7 @@ public sealed class MediaFoundationEncoder : IDisposable
             if (hardware && d3dAware)
             {
                 _deviceManager = MediaFactory.MFCreateDXGIDeviceManager();
-                Result reset = _deviceManager.ResetDevice(device);
-                reset.CheckError();
+                _deviceManager.ResetDevice(device).CheckError();
                 // The DXGI device manager goes to the MFT before any media type is set, so that type
                 // negotiation already knows it will receive D3D11 surfaces. If the encoder is not
                 // hardware or not D3D11-aware, frames are copied to system memory instead.
@@ -168,8 +167,7 @@ public sealed class MediaFoundationEncoder : IDisposable
                 return;
             }
 
-            Result startup = MediaFactory.MFStartup(true);
-            startup.CheckError();
+            MediaFactory.MFStartup(true).CheckError();
             _mfStarted = true;
         }
     }
@@ -635,11 +633,11 @@ public sealed class MediaFoundationEncoder : IDisposable
         {
             // QueryInterfaceOrNull returns 0 when the buffer has no IMF2DBuffer, which leads to
             // the estimate below.
-            nint unk = ((ComObject)buffer).QueryInterfaceOrNull(Mf2DBufferGuid);
+            nint unk = buffer.QueryInterfaceOrNull(Mf2DBufferGuid);
             if (unk != 0)
             {
-                using var two = new IMF2DBuffer(unk);
-                return two.ContiguousLength;
+                using var buffer2D = new IMF2DBuffer(unk);
+                return buffer2D.ContiguousLength;
             }
         }
         catch (SharpGenException)
