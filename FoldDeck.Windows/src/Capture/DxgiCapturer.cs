@@ -131,19 +131,15 @@ public sealed class DxgiCapturer : IDisposable
         lock (_gate)
         {
             frame = null;
-            IDXGIOutputDuplication? dup;
-            lock (_gate)
-            {
-                if (_disposed) return false;
-                // The duplication is read and used under the lock, so Dispose on another thread
-                // cannot release it while an acquire is in progress.
-                dup = _duplication;
-            }
+            if (_disposed) return false;
+            // The duplication is read and used under the lock, so Dispose on another thread
+            // cannot release it while an acquire is in progress.
+            IDXGIOutputDuplication? dup = _duplication;
             if (dup is null)
             {
                 // If rebuilding fails, the sleep of at most 250 ms keeps a caller in a tight loop from
                 // spinning while the output is unavailable.
-                try { StartDuplication(); lock (_gate) dup = _duplication; }
+                try { StartDuplication(); dup = _duplication; }
                 catch (SharpGenException) { Thread.Sleep(Math.Min(timeoutMs, 250)); return false; }
             }
 
@@ -155,7 +151,7 @@ public sealed class DxgiCapturer : IDisposable
             {
                 // Disposing under the lock keeps it from racing with Dispose, and setting the field to
                 // null is what triggers the re-creation.
-                lock (_gate) { _duplication?.Dispose(); _duplication = null; }
+                _duplication?.Dispose(); _duplication = null;
                 return false;
             }
             r.CheckError();
