@@ -336,9 +336,8 @@ public static class VddDriverStoreLookup
             }
         }
 
-        // Unlike the missing-INF paths, this one passes the provider in the
-        // StoreInfSha256-adjacent slot by position; the argument order must match the
-        // DriverStoreEntry constructor.
+        // Unlike the missing-INF paths, this one passes most arguments by position; their
+        // order must match the DriverStoreEntry constructor.
         return new DriverStoreEntry(publishedName, InfPresent: true, storeInfSha256,
             registered, original?.OriginalInfName, provider, catalogSha256, unknown, storeInf);
     }
